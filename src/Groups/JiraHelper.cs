@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
+using RestSharp;
 
 namespace roustabout.Groups {
     public class JiraHelper {

@@ -99,7 +99,7 @@ namespace roustabout.Groups.Admin
                 if (matches.Any())
                 {
                     gc.Issues = new System.Collections.Generic.List<Atlassian.Jira.Issue>();
-                    foreach (var issuekey in matches)
+                    foreach (Match issuekey in matches)
                     {
                         // Keys outside the given sprints add nothing; the comparison is
                         // case-sensitive.

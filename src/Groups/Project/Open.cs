@@ -1,13 +1,19 @@
 using CommandLine;
+using System.Threading.Tasks;
 
 namespace roustabout.Groups.Project
 {
     /// <summary>
-    /// Declares the verb only; there is no Run body here.
+    /// Opens the current folder in Visual Studio.
     /// </summary>
     [VerbGroup("project")]
     [Verb("open", HelpText = "Open a project with visual studio")]
     public class Open : Command
     {
+        public override async Task<int> Run()
+        {
+            Runner.RunCommand("devenv .");
+            return 0;
+        }
     }
 }
