@@ -32,11 +32,11 @@ namespace roustabout.Groups.Admin
                 foreach (var issue in sprint.Issues)
                 {
                     // Commits are linked to an issue through the keys ProcessSprint attached;
-                    // commits with no key have null Issues.
-                    var commits = gitissues.Where(c => c.Issues.Any(i => i.Key?.Value == issue.Key?.Value));
+                    // commits with no key have null Issues and match no issue.
+                    var commits = gitissues.Where(c => c.Issues?.Any(i => i.Key?.Value == issue.Key?.Value) == true);
                     // Distinct commit authors of this issue; each gets an equal share of its
                     // points.
-                    var devs = gitissues.Where(c => c.Issues.Any(i => i.Key?.Value == issue.Key?.Value))
+                    var devs = gitissues.Where(c => c.Issues?.Any(i => i.Key?.Value == issue.Key?.Value) == true)
                         .Select(c => c.Author)
                         .GroupBy(c => c)
                         .Select(g => g.FirstOrDefault())

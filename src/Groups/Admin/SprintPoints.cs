@@ -34,7 +34,7 @@ namespace roustabout.Groups.Admin
 
                 foreach (var issue in sprint.Issues)
                 {
-                    var devs = gitissues.Where(c => c.Issues.Any(i => i.Key?.Value == issue.Key?.Value))
+                    var devs = gitissues.Where(c => c.Issues?.Any(i => i.Key?.Value == issue.Key?.Value) == true)
                         .Select(c => c.Author)
                         .GroupBy(c => c)
                         .Select(g => g.FirstOrDefault())
