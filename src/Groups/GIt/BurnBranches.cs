@@ -87,7 +87,7 @@ namespace roustabout.Groups.GIt
                         foreach (var i in remoteitems)
                         {
                             SuperConsole.Log($"{i.Branch.PadLeft(30)}: {i.Issue.Key.Value.PadLeft(10)} - {i.Issue.Summary}");
-                            Runner.RunPSCommand("git push origin --delete " + QuoteArgument(i.Branch), true);
+                            Runner.RunPSCommand("git push origin --delete " + QuoteArgument(i.Branch.Substring(7)), true);
                         }
                     }
                 }
