@@ -106,11 +106,14 @@ namespace roustabout.Groups
             try
             {
                 var d = new DeltekHelper(true);
-                // The favorites are fetched but not passed on; only the activities call follows,
-                // and the log line prints regardless.
                 var favs = d.GetFavories();
                 var timular = new Timular(timularkey);
-                await timular.GetActivities();
+                var activities = await timular.GetActivities();
+                foreach (var fav in favs.Where(f => !activities.Contains("Deltek: " + f)))
+                {
+                    SuperConsole.Log("Adding Favorite: " + fav);
+                    await timular.AddActivity("Deltek: " + fav);
+                }
                 SuperConsole.Log("Saving Cagtegories");
             }
             catch (Exception)
@@ -261,6 +264,9 @@ namespace roustabout.Groups
             Offset = Offset * -1;
             // Default range is the single day [today-offset, next midnight).
             CalendarView view = new CalendarView(DateTime.Today.AddDays(Offset), DateTime.Today.AddDays(Offset+1));
+            // A given -s/-e covers the start day through the end day; "today" means today.
+            if (StartDate != "today" || EndDate != "today")
+                view = new CalendarView(Day(StartDate), Day(EndDate).AddDays(1));
             if(Weeks)
             {
                 var allWeeks = DateTime.Today.StartOfWeek(DayOfWeek.Sunday);
@@ -320,5 +326,7 @@ namespace roustabout.Groups
             }
             return 0;
         }
+
+        private static DateTime Day(string date) => date == "today" ? DateTime.Today : DateTime.Parse(date).Date;
     }
 }
