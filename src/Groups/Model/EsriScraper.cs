@@ -71,9 +71,9 @@ namespace roustabout.Groups.Model
                     obj.AddProperty(prop);
                 }
 
-                // For a layer that already existed this adds the same object to the list a second
-                // time.
-                context.AddObject(obj);
+                // A layer that already existed keeps its one place in the list.
+                if (!context.Objects.Contains(obj))
+                    context.AddObject(obj);
             }
         }
 
@@ -101,9 +101,8 @@ namespace roustabout.Groups.Model
                     return PropertyTypes.Int;
                 case EsriTypes.esriFieldTypeRaster:
                     return PropertyTypes.Binary;
-                // Single is a float type but is mapped to Int here, as the code stands.
                 case EsriTypes.esriFieldTypeSingle:
-                    return PropertyTypes.Int;
+                    return PropertyTypes.Double;
                 case EsriTypes.esriFieldTypeSmallInteger:
                     return PropertyTypes.Int;
                 case EsriTypes.esriFieldTypeString:
