@@ -72,8 +72,9 @@ public sealed class Cli : IDisposable
         }
         var output = new StringBuilder();
         using var p = new Process { StartInfo = info };
-        p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-        p.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+        DataReceivedEventHandler collect = (s, e) => { if (e.Data != null) lock (output) output.Append(e.Data + "\n"); };
+        p.OutputDataReceived += collect;
+        p.ErrorDataReceived += collect;
         p.Start();
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
