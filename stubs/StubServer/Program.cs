@@ -18,6 +18,8 @@ IEnumerable<JsonNode> Issues() => Array(jira, "issues");
 JsonNode FindIssue(string key) => Issues().FirstOrDefault(i => (string)i["key"] == key);
 string FieldId(string name) => (string)Array(jira, "fields").FirstOrDefault(f => (string)f["name"] == name)?["id"];
 IResult JiraError(int status, string message) => Json(new JsonObject { ["errorMessages"] = new JsonArray(message), ["errors"] = new JsonObject() }, status);
+IResult NoIssue() => JiraError(404, "Issue does not exist or you do not have permission to see it.");
+async Task<JsonNode> Body(HttpRequest request) => JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
 
 // An issue as Jira's REST API shows it.
 JsonNode IssueJson(JsonNode i)
@@ -67,15 +69,15 @@ app.MapGet("/rest/api/2/field", () => Json(new JsonArray(Array(jira, "fields").S
 app.MapGet("/rest/api/2/user/search", (string username) =>
     Json(new JsonArray(Array(jira, "users").Where(u => ((string)u["name"]).Contains(username ?? "", StringComparison.OrdinalIgnoreCase))
         .Select(u => (JsonNode)new JsonObject { ["name"] = (string)u["name"], ["displayName"] = (string)u["displayName"] }).ToArray())));
-app.MapGet("/rest/api/2/issue/{key}", (string key) => FindIssue(key) is JsonNode i ? Json(IssueJson(i)) : JiraError(404, "Issue does not exist or you do not have permission to see it."));
+app.MapGet("/rest/api/2/issue/{key}", (string key) => FindIssue(key) is JsonNode i ? Json(IssueJson(i)) : NoIssue());
 app.MapPut("/rest/api/2/issue/{key}", async (string key, HttpRequest request) =>
 {
     var issue = FindIssue(key);
     if (issue == null)
     {
-        return JiraError(404, "Issue does not exist or you do not have permission to see it.");
+        return NoIssue();
     }
-    var labels = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())?["fields"]?["labels"];
+    var labels = (await Body(request))?["fields"]?["labels"];
     if (labels != null)
     {
         issue["labels"] = labels.DeepClone();
@@ -99,9 +101,9 @@ app.MapPost("/rest/api/2/issue/{key}/worklog", async (string key, string adjustE
     var issue = FindIssue(key);
     if (issue == null)
     {
-        return JiraError(404, "Issue does not exist or you do not have permission to see it.");
+        return NoIssue();
     }
-    var worklog = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+    var worklog = await Body(request);
     issue["worklogs"] = issue["worklogs"] ?? new JsonArray();
     issue["worklogs"].AsArray().Add(new JsonObject { ["timeSpent"] = (string)worklog?["timeSpent"] });
     if (adjustEstimate == "new")
@@ -115,9 +117,9 @@ app.MapPost("/rest/api/2/issue/{key}/comment", async (string key, HttpRequest re
     var issue = FindIssue(key);
     if (issue == null)
     {
-        return JiraError(404, "Issue does not exist or you do not have permission to see it.");
+        return NoIssue();
     }
-    var comment = new JsonObject { ["body"] = (string)JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())?["body"] };
+    var comment = new JsonObject { ["body"] = (string)(await Body(request))?["body"] };
     issue["comments"] = issue["comments"] ?? new JsonArray();
     issue["comments"].AsArray().Add(comment);
     return Json(comment.DeepClone(), 201);
@@ -128,7 +130,7 @@ app.MapGet("/rest/api/2/issue/{key}/transitions", (string key) =>
 app.MapPost("/rest/api/2/issue/{key}/transitions", async (string key, HttpRequest request) =>
 {
     var issue = FindIssue(key);
-    var id = (string)JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())?["transition"]?["id"];
+    var id = (string)(await Body(request))?["transition"]?["id"];
     var statuses = Array(jira, "statuses");
     if (issue == null || !int.TryParse(id, out var n) || n < 1 || n > statuses.Count)
     {
@@ -176,7 +178,7 @@ app.MapPost("/timular/activities", async (HttpRequest request) =>
     {
         return Results.Unauthorized();
     }
-    var name = (string)JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())?["name"];
+    var name = (string)(await Body(request))?["name"];
     if (string.IsNullOrEmpty(name))
     {
         return Json(new JsonObject { ["message"] = "name is required" }, 400);
