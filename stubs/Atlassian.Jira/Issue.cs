@@ -98,7 +98,7 @@ namespace Atlassian.Jira
             Status = Named(fields["status"]);
             Resolution = Named(fields["resolution"]);
             ResolutionDate = (DateTime?)fields["resolutiondate"];
-            Assignee = (string)fields["assignee"]?["name"];
+            Assignee = (string)fields.SelectToken("assignee.name");
             Labels = fields["labels"]?.ToObject<List<string>>() ?? new List<string>();
             CustomFields = new CustomFieldValueCollection(fields, customFieldIds);
         }

@@ -80,6 +80,11 @@ namespace Atlassian.Jira
         }
 
         public string Jql { get; }
+
+        /// <summary>
+        /// The page size; when null, 20. One page is fetched.
+        /// </summary>
+        public int? MaxIssuesPerRequest { get; set; }
     }
 
     public class IssueService
@@ -92,19 +97,24 @@ namespace Atlassian.Jira
             this.jira = jira;
         }
 
+        /// <summary>
+        /// The page size of a search that gives none.
+        /// </summary>
+        private const int DefaultMaxIssues = 20;
+
         public async Task<Issue> GetIssueAsync(string key)
         {
             return new Issue(jira, await jira.RestClient.ExecuteRequestAsync(Method.GET, "rest/api/2/issue/" + Uri.EscapeDataString(key)), await FieldNames());
         }
 
-        public Task<IEnumerable<Issue>> GetIssuesFromJqlAsync(string jql)
+        public Task<IEnumerable<Issue>> GetIssuesFromJqlAsync(string jql, int? maxIssues = null)
         {
-            return GetIssuesFromJqlAsync(new IssueSearchOptions(jql));
+            return GetIssuesFromJqlAsync(new IssueSearchOptions(jql) { MaxIssuesPerRequest = maxIssues });
         }
 
         public async Task<IEnumerable<Issue>> GetIssuesFromJqlAsync(IssueSearchOptions options)
         {
-            var result = await jira.RestClient.ExecuteRequestAsync(Method.GET, "rest/api/2/search?maxResults=1000&jql=" + Uri.EscapeDataString(options.Jql));
+            var result = await jira.RestClient.ExecuteRequestAsync(Method.GET, $"rest/api/2/search?maxResults={options.MaxIssuesPerRequest ?? DefaultMaxIssues}&jql=" + Uri.EscapeDataString(options.Jql));
             var names = await FieldNames();
             return result["issues"].Select(i => new Issue(jira, i, names)).ToList();
         }

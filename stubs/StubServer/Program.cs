@@ -84,7 +84,7 @@ app.MapPut("/rest/api/2/issue/{key}", async (string key, HttpRequest request) =>
     }
     return Results.NoContent();
 });
-app.MapGet("/rest/api/2/search", (string jql) =>
+app.MapGet("/rest/api/2/search", (string jql, int? maxResults) =>
 {
     // The one query form roustabout sends; Jira answers 400 to what it cannot parse.
     var match = Regex.Match(jql ?? "", @"^\s*project\s*=\s*(\w+)\s+and\s+issuekey\s+in\s*\(([^)]*\S[^)]*)\)\s*$", RegexOptions.IgnoreCase);
@@ -94,7 +94,8 @@ app.MapGet("/rest/api/2/search", (string jql) =>
     }
     var keys = match.Groups[2].Value.Split(',').Select(k => k.Trim()).ToList();
     var found = Issues().Where(i => (string)i["project"] == match.Groups[1].Value && keys.Contains((string)i["key"])).Select(IssueJson).ToArray();
-    return Json(new JsonObject { ["total"] = found.Length, ["issues"] = new JsonArray(found) });
+    // One page, of 50 issues unless maxResults asks otherwise.
+    return Json(new JsonObject { ["total"] = found.Length, ["maxResults"] = maxResults ?? 50, ["issues"] = new JsonArray(found.Take(maxResults ?? 50).ToArray()) });
 });
 app.MapPost("/rest/api/2/issue/{key}/worklog", async (string key, string adjustEstimate, string newEstimate, HttpRequest request) =>
 {
