@@ -91,8 +91,7 @@ namespace roustabout.Groups {
 
             foreach (var sprint in sprints) {
                 var issuesFromSprints = (await jira.RestClient.ExecuteRequestAsync(RestSharp.Method.GET, $"/rest/agile/1.0/board/{sprint.originBoardId}/sprint/{sprint.id}/issue"))["issues"].ToObject<List<roustabout.Groups.Admin.Issue>>();
-                // An empty sprint produces "in ()", which the JQL query may reject.
-                var issues = await jira.Issues.GetIssuesFromJqlAsync($"project = {projectkey}  and issuekey  in ({string.Join(",", issuesFromSprints.Select(i => i.key))}) ");
+                var issues = issuesFromSprints.Any() ? await jira.Issues.GetIssuesFromJqlAsync($"project = {projectkey}  and issuekey  in ({string.Join(",", issuesFromSprints.Select(i => i.key))}) ", issuesFromSprints.Count) : Enumerable.Empty<Atlassian.Jira.Issue>();
                 sprint.Issues = issues.ToList();
             }
             // An issue can appear in more than one sprint, so results are deduplicated by key.

@@ -96,23 +96,33 @@ public sealed class Cli : IDisposable
 }
 
 /// <summary>
-/// stubs/StubServer on a free port of 127.0.0.1, with the sample data.
+/// stubs/StubServer on a free port of 127.0.0.1, with the sample data, changed by the test if it
+/// gives a change.
 /// </summary>
 public sealed class StubServer : IDisposable
 {
     readonly Process process;
     readonly HttpClient http = new();
+    readonly string changed;
 
     public string Url { get; }
 
-    public StubServer()
+    public StubServer(Action<JsonNode> change = null)
     {
+        var data = Path.Combine(Cli.Root, "stubs", "StubServer", "data.json");
+        if (change != null)
+        {
+            var json = JsonNode.Parse(File.ReadAllText(data));
+            change(json);
+            data = changed = Path.GetTempFileName();
+            File.WriteAllText(data, json.ToJsonString());
+        }
         var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
         Url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { Cli.Output("stubs/StubServer", "StubServer.dll"), Path.Combine(Cli.Root, "stubs", "StubServer", "data.json"), "--urls", Url })
+        foreach (var a in new[] { Cli.Output("stubs/StubServer", "StubServer.dll"), data, "--urls", Url })
         {
             info.ArgumentList.Add(a);
         }
@@ -148,5 +158,9 @@ public sealed class StubServer : IDisposable
         process.Kill(true);
         process.Dispose();
         http.Dispose();
+        if (changed != null)
+        {
+            File.Delete(changed);
+        }
     }
 }

@@ -4,6 +4,9 @@ namespace roustabout.Tests;
 
 public class JiraAdminTests
 {
+    // The sample data's first sprint, an active one with a target, has no issues: the admin verbs
+    // go on to the sprints after it.
+
     /// <summary>
     /// A repository whose commit subjects name the sample issues: alice on RB-1 twice and RB-3,
     /// bob on RB-2 and RB-4, and one commit that names no key.
@@ -83,7 +86,14 @@ public class JiraAdminTests
     [Fact]
     public void SetHoursToPointsSetsTheEstimateAndReportsIssuesWithoutPoints()
     {
-        using var server = new StubServer();
+        // Sprint 2 gets RB-7 to RB-30, more issues than a search gives by default.
+        using var server = new StubServer(data =>
+        {
+            for (var n = 7; n <= 30; n++)
+            {
+                data["jira"]["issues"].AsArray().Add(new JsonObject { ["key"] = $"RB-{n}", ["project"] = "RB", ["summary"] = "More", ["status"] = "To Do", ["points"] = 1, ["sprints"] = new JsonArray(11) });
+            }
+        });
         using var cli = WithRepo(server);
         var (code, output) = cli.Run("RB\n", "admin", "set-hours-to-points");
         Assert.Equal(0, code);
@@ -93,6 +103,7 @@ public class JiraAdminTests
         Assert.Equal("2h", (string)issue["timetracking"]["remainingEstimate"]);
         Assert.Equal("1m", (string)issue["worklog"]["worklogs"][0]["timeSpent"]);
         Assert.Empty(server.Issue("RB-4")["worklog"]["worklogs"].AsArray());
+        Assert.Equal("1h", (string)server.Issue("RB-30")["timetracking"]["remainingEstimate"]);
     }
 
     [Fact]

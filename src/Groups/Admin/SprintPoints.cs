@@ -77,7 +77,7 @@ namespace roustabout.Groups.Admin
                 var iss = json.ToObject<System.Collections.Generic.List<roustabout.Groups.Admin.Issue>>();
 
                 var jql = $"project = {projectkey}  and issuekey  in ({string.Join(",", iss.Select(i => i.key))}) ";
-                var issues = await jira.Issues.GetIssuesFromJqlAsync(new IssueSearchOptions(jql));
+                var issues = iss.Any() ? await jira.Issues.GetIssuesFromJqlAsync(new IssueSearchOptions(jql) { MaxIssuesPerRequest = iss.Count }) : Enumerable.Empty<Atlassian.Jira.Issue>();
 
                 sprint.Issues = issues.ToList();
 

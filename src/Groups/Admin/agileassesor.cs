@@ -40,7 +40,7 @@ namespace roustabout.Groups.Admin
                     continue;
                 }
 
-                var spissues = await jira.Issues.GetIssuesFromJqlAsync("project = " + projectkey + "  and issuekey  in (" + string.Join(",", issueskeys.Select(i => i.key)) + ") ");
+                var spissues = await jira.Issues.GetIssuesFromJqlAsync("project = " + projectkey + "  and issuekey  in (" + string.Join(",", issueskeys.Select(i => i.key)) + ") ", issueskeys.Count);
 
                 sprint.Issues = spissues.ToList();
             }
