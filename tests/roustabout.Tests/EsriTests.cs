@@ -21,7 +21,7 @@ public class EsriTests
         Assert.Equal(url, (string)context["Attributes"]["ServiceUrl"]);
         Assert.Equal(new[] { "parks", "trails" }, context["Objects"].AsArray().Select(o => (string)o["Name"]));
         var props = context["Objects"][0]["Properties"].AsArray();
-        Assert.Equal(new[] { "OBJECTID:Int:true:", "ParkName:String:false:", "Acres:Double:false:", "Kind:Int:false:ParkKind", "Opened:Date:false:", "Shape:Geo:false:" },
+        Assert.Equal(new[] { "OBJECTID:Int:true:", "ParkName:String:false:", "Acres:Double:false:", "Kind:Int:false:ParkKind", "Opened:Date:false:", "OpensAt:String:false:", "Shape:Geo:false:" },
             props.Select(p => $"{p["PropertyName"]}:{p["PropertyType"]}:{p["PK"]}:{p["Attributes"]["Domain"]}"));
 
         var before = File.ReadAllText(Path.Combine(cli.Work, "model.json"));

@@ -79,9 +79,8 @@ namespace roustabout.Groups.Model
 
         private PropertyTypes MapEsriType(string type)
         {
-            // Parse is case-sensitive and throws on a type name not in EsriTypes; default is
-            // reached only for defined values that have no case.
-            switch (Enum.Parse<EsriTypes>(type))
+            // A type name not in EsriTypes (matched case-sensitively) falls to default.
+            switch (Enum.TryParse(type, out EsriTypes esriType) ? esriType : (EsriTypes?)null)
             {
                 case EsriTypes.esriFieldTypeBlob:
                     return PropertyTypes.Binary;
