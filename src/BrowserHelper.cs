@@ -35,9 +35,8 @@ namespace roustabout {
             return driver;
         }
         public static IWebDriver ClickText(this IWebDriver driver, string text) {
-            // FirstOrDefault returns null when no visible, enabled match exists, and the next line
-            // then throws.
-            var ele = driver.FindElements(By.XPath($"//*[contains(text(),'{text}')]")).FirstOrDefault(e => e.Displayed && e.Enabled);
+            var ele = driver.FindElements(By.XPath($"//*[contains(text(),'{text}')]")).FirstOrDefault(e => e.Displayed && e.Enabled)
+                ?? throw new NoSuchElementException($"No visible, enabled element contains '{text}'");
             var position = ele.Location.Y;
             ((IJavaScriptExecutor)driver).ExecuteScript("window.scroll(0, " + position + ")");
             ele.Click();

@@ -9,7 +9,7 @@ namespace roustabout {
         /// </summary>
         public static string RunCommand(string command, bool showconsole = true) {
             var output = new System.Text.StringBuilder();
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = "cmd.exe";
             p.StartInfo.Arguments = $"/c {command}";
             p.StartInfo.UseShellExecute = false;
@@ -20,14 +20,15 @@ namespace roustabout {
                     Console.WriteLine(e.Data);
                 }
                 // Lines are appended without separators, so the returned text loses line breaks; a
-                // null end-of-stream marker appends nothing.
-                output.Append(e.Data);
+                // null end-of-stream marker appends nothing. Both streams' events append, one at a
+                // time.
+                lock (output) output.Append(e.Data);
             };
             p.ErrorDataReceived += (s, e) => {
                 if (showconsole) {
                     Console.WriteLine(e.Data);
                 }
-                output.Append(e.Data);
+                lock (output) output.Append(e.Data);
             };
             p.Start();
             // Both streams are read asynchronously so neither pipe fills and stalls the child.
@@ -42,7 +43,7 @@ namespace roustabout {
 
         public static string RunPSCommand(string command, bool showconsole = true) {
             var output = new System.Text.StringBuilder();
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = "powershell.exe";
             // The command is passed straight as PowerShell arguments, with no -Command flag added.
             p.StartInfo.Arguments = $"{command}";
@@ -53,13 +54,13 @@ namespace roustabout {
                 if (showconsole) {
                     Console.WriteLine(e.Data);
                 }
-                output.Append(e.Data);
+                lock (output) output.Append(e.Data);
             };
             p.ErrorDataReceived += (s, e) => {
                 if (showconsole) {
                     Console.WriteLine(e.Data);
                 }
-                output.Append(e.Data);
+                lock (output) output.Append(e.Data);
             };
             p.Start();
             p.BeginOutputReadLine();

@@ -3,13 +3,13 @@ using System;
 namespace roustabout.Groups {
     public class BitBucketHelper {
         public static string BitBucketAPIUrlFromRepo(string repo) {
-            // Removes ".git" anywhere in the string, not only at the end.
-            repo = repo.Replace(".git", "");
+            // Removes a trailing ".git".
+            repo = repo.EndsWith(".git") ? repo.Substring(0, repo.Length - 4) : repo;
             var ele = repo.Split('/');
             return $"https://bitbucket.org/api/2.0/repositories/{ele[ele.Length - 2]}/{ele[ele.Length - 1]}";
         }
         public static string BitBucketUrlFromRepo(string repo) {
-            repo = repo.Replace(".git", "");
+            repo = repo.EndsWith(".git") ? repo.Substring(0, repo.Length - 4) : repo;
             var ele = repo.Split('/');
             return $"https://bitbucket.org/{ele[ele.Length - 2]}/{ele[ele.Length - 1]}";
         }

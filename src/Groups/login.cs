@@ -48,6 +48,7 @@ namespace roustabout.Groups {
                 SecureLocalStore.StoreValue("jira_user", "");
                 SecureLocalStore.StoreValue("jira_pass", "");
                 SecureLocalStore.StoreValue("jira_url", "");
+                return 1;
             }
             return 0;
         }

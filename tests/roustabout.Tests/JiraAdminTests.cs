@@ -30,7 +30,7 @@ public class JiraAdminTests
         using var server = new StubServer();
         using var cli = new Cli();
         var (code, output) = cli.Run($"alice\nwrong\n{server.Url}\n", "jira", "login");
-        Assert.Equal(0, code);
+        Assert.Equal(1, code);
         Assert.Contains("Rerun command to try again", output);
         Assert.Contains("401", output);
         Assert.Equal("", (string)cli.Read("../home/.roustabout/settings.json")["jira_user"]);

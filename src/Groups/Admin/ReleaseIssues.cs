@@ -78,7 +78,7 @@ namespace roustabout.Groups.Admin
                 }
                 catch (Exception)
                 {
-
+                    SuperConsole.Error($"Unable to load {issuekey}");
                 }
             }
 

@@ -45,8 +45,7 @@ namespace roustabout.Groups.Work
                 return 1;
             }
 
-            // Replace removes every "pr-", not only the leading one.
-            var target = issue.Labels.Where(l => l.StartsWith("pr-")).Select(t => t.Replace("pr-", ""));
+            var target = issue.Labels.Where(l => l.StartsWith("pr-")).Select(t => t.Substring(3));
             if(!target.Any())
             {
                 SuperConsole.Log($"No targets found set a pr-<target> on the issue {issue.Key}");
