@@ -95,7 +95,7 @@ app.MapGet("/rest/api/2/search", (string jql, int? maxResults) =>
     var keys = match.Groups[2].Value.Split(',').Select(k => k.Trim()).ToList();
     var found = Issues().Where(i => (string)i["project"] == match.Groups[1].Value && keys.Contains((string)i["key"])).Select(IssueJson).ToArray();
     // One page, of 50 issues unless maxResults asks otherwise.
-    return Json(new JsonObject { ["total"] = found.Length, ["maxResults"] = maxResults ?? 50, ["issues"] = new JsonArray(found.Take(maxResults ?? 50).ToArray()) });
+    return Json(new JsonObject { ["total"] = found.Length, ["issues"] = new JsonArray(found.Take(maxResults ?? 50).ToArray()) });
 });
 app.MapPost("/rest/api/2/issue/{key}/worklog", async (string key, string adjustEstimate, string newEstimate, HttpRequest request) =>
 {
