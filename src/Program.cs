@@ -39,7 +39,7 @@ namespace roustabout
                                  {
                                      // Other verb types need a public parameterless Run; a non-int
                                      // return becomes exit code 1.
-                                     var result = options.GetType().GetMethod( $"Run" ).Invoke( options, null );
+                                     var result = options.GetType().GetMethod( "Run" ).Invoke( options, null );
                                      if ( result is int )
                                      {
                                          return( int )result;

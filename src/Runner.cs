@@ -46,7 +46,7 @@ namespace roustabout {
             using Process p = new Process();
             p.StartInfo.FileName = "powershell.exe";
             // The command is passed straight as PowerShell arguments, with no -Command flag added.
-            p.StartInfo.Arguments = $"{command}";
+            p.StartInfo.Arguments = command;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardOutput = true;
             p.StartInfo.RedirectStandardError = true;

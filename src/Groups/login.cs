@@ -41,9 +41,9 @@ namespace roustabout.Groups {
                 // Listing projects checks the credentials; any failure clears all three values so
                 // the next run prompts again.
                 await jira.Projects.GetProjectsAsync();
-                SuperConsole.Log($"Successfully logged in to JIRA");
+                SuperConsole.Log("Successfully logged in to JIRA");
             } catch(Exception e) {
-                SuperConsole.Log($"Rerun command to try again");
+                SuperConsole.Log("Rerun command to try again");
                 SuperConsole.LogAll(e.Message);
                 SecureLocalStore.StoreValue("jira_user", "");
                 SecureLocalStore.StoreValue("jira_pass", "");

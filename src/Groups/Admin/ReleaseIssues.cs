@@ -87,7 +87,7 @@ namespace roustabout.Groups.Admin
             SuperConsole.Log("Building changelog");
             var sb = new StringBuilder();
             sb.AppendLine($"Changelog {branch}");
-            sb.AppendLine($"");
+            sb.AppendLine("");
             foreach (var i in issues)
             {
                 sb.AppendLine($"\t - {i.Key}: {i.Status.ToString().PadLeft(15)} : {i.Summary}");

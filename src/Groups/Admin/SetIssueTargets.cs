@@ -36,7 +36,7 @@ namespace roustabout.Groups.Admin
                     // Sprints without a target in their goal are left untouched.
                     if (!string.IsNullOrEmpty(target.target))
                     {
-                        SuperConsole.Log($"Processing " + sprint.name + " with target: " + target.target);
+                        SuperConsole.Log("Processing " + sprint.name + " with target: " + target.target);
 
                        
                         var json = ret["issues"];

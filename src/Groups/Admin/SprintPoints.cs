@@ -88,7 +88,7 @@ namespace roustabout.Groups.Admin
             var reg = new Regex(@"(([A-Z]{1,10})-?)+-\d+");
 
             Runner.RunCommand("git fetch --all");
-            var gitoutput = Runner.RunCommand($"git log  --branches=* --pretty=format:\"%H%x09%an%x09%ae%x09%ai%x09%s%x09%B|\"");
+            var gitoutput = Runner.RunCommand("git log  --branches=* --pretty=format:\"%H%x09%an%x09%ae%x09%ai%x09%s%x09%B|\"");
 
             var commits = gitoutput.Split('|');
             var list = new List<GitCommit>();
