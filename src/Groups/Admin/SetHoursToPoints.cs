@@ -1,6 +1,7 @@
 using Atlassian.Jira;
 using CommandLine;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -27,7 +28,7 @@ namespace roustabout.Groups.Admin
                 // get full issues with custom fields.
                 var ret = await jira.RestClient.ExecuteRequestAsync(RestSharp.Method.GET, $"/rest/agile/1.0/board/{sprint.originBoardId}/sprint/{sprint.id}/issue");
                 var json = ret["issues"];
-                var iss = json.ToObject<System.Collections.Generic.List<roustabout.Groups.Admin.Issue>>();
+                var iss = json.ToObject<List<Issue>>();
 
                 var jql = $"project = {projectkey}  and issuekey  in ({string.Join(",", iss.Select(i => i.key))}) ";
                 var issues = iss.Any() ? await jira.Issues.GetIssuesFromJqlAsync(new IssueSearchOptions(jql) { MaxIssuesPerRequest = iss.Count }) : Enumerable.Empty<Atlassian.Jira.Issue>();

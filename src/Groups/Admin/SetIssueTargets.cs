@@ -1,6 +1,7 @@
 using Atlassian.Jira;
 using CommandLine;
 using Newtonsoft.Json;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -40,7 +41,7 @@ namespace roustabout.Groups.Admin
 
                        
                         var json = ret["issues"];
-                        var iss = json.ToObject<System.Collections.Generic.List<roustabout.Groups.Admin.Issue>>();
+                        var iss = json.ToObject<List<Issue>>();
 
                         var jql = $"project = {projectkey}  and issuekey  in ({string.Join(",", iss.Select(i => i.key))}) ";
                         var issues = iss.Any() ? await jira.Issues.GetIssuesFromJqlAsync(new IssueSearchOptions(jql) { MaxIssuesPerRequest = iss.Count }) : Enumerable.Empty<Atlassian.Jira.Issue>();

@@ -74,7 +74,7 @@ namespace roustabout.Groups.Admin
             {
                 var ret = await jira.RestClient.ExecuteRequestAsync(RestSharp.Method.GET, $"/rest/agile/1.0/board/{sprint.originBoardId}/sprint/{sprint.id}/issue");
                 var json = ret["issues"];
-                var iss = json.ToObject<System.Collections.Generic.List<roustabout.Groups.Admin.Issue>>();
+                var iss = json.ToObject<List<Issue>>();
 
                 var jql = $"project = {projectkey}  and issuekey  in ({string.Join(",", iss.Select(i => i.key))}) ";
                 var issues = iss.Any() ? await jira.Issues.GetIssuesFromJqlAsync(new IssueSearchOptions(jql) { MaxIssuesPerRequest = iss.Count }) : Enumerable.Empty<Atlassian.Jira.Issue>();
@@ -98,7 +98,7 @@ namespace roustabout.Groups.Admin
                 var matches = reg.Matches(gc.Subject ?? "");
                 if (matches.Any())
                 {
-                    gc.Issues = new System.Collections.Generic.List<Atlassian.Jira.Issue>();
+                    gc.Issues = new List<Atlassian.Jira.Issue>();
                     foreach (Match issuekey in matches)
                     {
                         // Keys outside the given sprints add nothing; the comparison is
