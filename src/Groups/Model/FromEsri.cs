@@ -21,17 +21,17 @@ namespace roustabout.Groups.Model
 
         public async override Task<int> Run()
         {
-            var loadontologyName = string.Empty;
+            var contextName = string.Empty;
             if (!string.IsNullOrEmpty(Name))
             {
-                loadontologyName = Name;
+                contextName = Name;
             }
             else
             {
-                loadontologyName = SuperConsole.Prompt("Esri Context Name");
+                contextName = SuperConsole.Prompt("Esri Context Name");
             }
 
-            var es = new EsriScraper(this.Url, loadontologyName);
+            var es = new EsriScraper(this.Url, contextName);
 
             var model = DataModel.FromDir();
 
