@@ -69,9 +69,7 @@ namespace roustabout.Groups.Admin
 
                     foreach (Match m in ms)
                     {
-                        var issuekey = m;
-
-                        cx.Issues.AddRange(sprints.SelectMany(i => i.Issues).Where(i => i.Key.ToString() == issuekey.Value));
+                        cx.Issues.AddRange(sprints.SelectMany(i => i.Issues).Where(i => i.Key.ToString() == m.Value));
                     }
 
                     

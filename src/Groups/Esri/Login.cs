@@ -10,13 +10,11 @@ namespace roustabout.Groups.Esri
     {
         public override async Task<int> Run()
         {
-            var oauthcli = new OAuthCli("YOUR_CLIENT_ID",
+            var token = await new OAuthCli("YOUR_CLIENT_ID",
                         "YOUR_CLIENT_SECRET",
                         20192,
                         "https://www.arcgis.com/sharing/rest/oauth2/token/",
                         "https://www.arcgis.com/sharing/rest/oauth2/authorize").Login();
-
-            var token = await oauthcli;
 
             SuperConsole.Log("Access Token = " + token.Token);
 

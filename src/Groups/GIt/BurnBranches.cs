@@ -144,8 +144,7 @@ namespace roustabout.Groups.GIt
 
                 try
                 {
-                    var issue = await jira.Issues.GetIssueAsync(JiraIssueKey);
-                    Issue = issue;
+                    Issue = await jira.Issues.GetIssueAsync(JiraIssueKey);
                 }
                 catch (Exception)
                 {
