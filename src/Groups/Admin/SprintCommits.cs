@@ -98,9 +98,9 @@ namespace roustabout.Groups.Admin
 
 
 
-        internal void AddDevelopers(List<string> issudevs, double issuePoints)
+        internal void AddDevelopers(List<string> issueDevs, double issuePoints)
         {
-            foreach (var dev in issudevs)
+            foreach (var dev in issueDevs)
             {
                 if (!this.DevPoints.ContainsKey(dev))
                 {
@@ -112,9 +112,9 @@ namespace roustabout.Groups.Admin
             }
         }
 
-        internal void AddCommits(List<string> issudevs, IEnumerable<GitCommit> issueCommits)
+        internal void AddCommits(List<string> issueDevs, IEnumerable<GitCommit> issueCommits)
         {
-            foreach (var dev in issudevs)
+            foreach (var dev in issueDevs)
             {
                 if (!this.DevCommits.ContainsKey(dev))
                 {

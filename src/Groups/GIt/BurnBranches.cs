@@ -21,7 +21,7 @@ namespace roustabout.Groups.GIt
         public override async Task<int> Run()
         {
             //get a list of branches
-            var ouput =
+            var output =
                 Runner.RunPSCommand("git branch -a --format '%(refname:short)|'", false)
                     .Split('|', StringSplitOptions.RemoveEmptyEntries);
 
@@ -29,7 +29,7 @@ namespace roustabout.Groups.GIt
 
             var branchobjects = new List<JiraBranch>();
 
-            ouput.AsParallel().ForAll(branch =>
+            output.AsParallel().ForAll(branch =>
             {
                 var b = new JiraBranch(branch);
                 b.Link(jira).GetAwaiter().GetResult();
